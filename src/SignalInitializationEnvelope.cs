@@ -57,7 +57,7 @@ namespace NorriVo.SignalClient {
       if(string.IsNullOrEmpty(userId)) {
         throw new Exception("Initialization envelope lacked required UserId field.");
       }
-      if(string.IsNullOrEmpty(userId)) {
+      if(string.IsNullOrEmpty(sessionId)) {
         throw new Exception("Initialization envelope lacked required SessionId field.");
       }
 

@@ -181,10 +181,14 @@ namespace NorriVo.SignalClient
                     }
 
                     // Trust rests only on the thumbprint check below, so chain revocation is not
-                    // consulted and only TLS 1.2 is offered.
-                    this.m_Socket.SslConfiguration.CheckCertificateRevocation = false;
-                    this.m_Socket.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12;
-                    this.m_Socket.SslConfiguration.ServerCertificateValidationCallback = SocketCertificateValidation;
+                    // consulted and only TLS 1.2 is offered. A plain ws socket has no SSL
+                    // configuration (reading it throws), so this is set for wss only.
+                    if (validatedUrl.Scheme.Equals ("wss"))
+                    {
+                        this.m_Socket.SslConfiguration.CheckCertificateRevocation = false;
+                        this.m_Socket.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12;
+                        this.m_Socket.SslConfiguration.ServerCertificateValidationCallback = SocketCertificateValidation;
+                    }
                     
                     // begin callback subscription
                     this.m_Socket.OnOpen += SocketOpen;
