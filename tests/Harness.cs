@@ -45,7 +45,7 @@ namespace NorriVo.SignalClient.Tests {
 
   // The server stand-in as a child process: mono SignalServer.exe <port>.
   internal sealed class SignalServerProcess : IDisposable {
-    private readonly Process m_Process;
+    private Process m_Process;
 
     public SignalServerProcess(int port) {
       this.port = port;
@@ -62,12 +62,17 @@ namespace NorriVo.SignalClient.Tests {
 
     public string url => $"ws://127.0.0.1:{port}/";
 
+    // Kills the process; a second call does nothing.
     public void Dispose() {
+      if(m_Process == null) {
+        return;
+      }
       if(!m_Process.HasExited) {
         m_Process.Kill();
         m_Process.WaitForExit();
       }
       m_Process.Dispose();
+      m_Process = null;
     }
   }
 }
