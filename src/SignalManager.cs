@@ -108,12 +108,10 @@ namespace NorriVo.SignalClient
         /// if there was a problem trying to set it up.</returns>
         public bool Connect(string url, AuthenticationPayload authPayload, ConnectionSuccessDelegate successCallback = null, ConnectionFailDelegate failCallback = null)
         {
-            this.m_ConnectionSuccessCallback = successCallback;
-            this.m_ConnectionFailCallback = failCallback;
             lock (m_LockingObject)
             {
-                // Connect only works from Closed; in any other state it returns false and the new
-                // callbacks, set above, replace the old ones anyway.
+                // Connect only works from Closed; in any other state it returns false and the
+                // callbacks of the connection under way stay.
                 if (m_State == SignalState.Closed)
                 {
                     // test URL for good formatting, because WebSocketSharp doesn't seem to check it at all
@@ -196,6 +194,8 @@ namespace NorriVo.SignalClient
                     this.m_Socket.OnError += SocketError;
                     this.m_Socket.OnMessage += SocketMessage;
 
+                    this.m_ConnectionSuccessCallback = successCallback;
+                    this.m_ConnectionFailCallback = failCallback;
                     m_State = SignalState.Connecting;
                     
                     // restart sequence ordering for outgoing and incoming signal requests
@@ -355,14 +355,15 @@ namespace NorriVo.SignalClient
                         {
                             var connectionSuccessCallback = this.m_ConnectionSuccessCallback;
                             // The state becomes Open before the envelope is parsed, and the
-                            // callbacks are cleared so neither can fire twice; a parse failure
-                            // then closes with InvalidData and leads to the close path.
+                            // callbacks are cleared so neither can fire twice; the fail callback
+                            // only once the envelope is parsed, so that a parse failure, which
+                            // closes with InvalidData, reaches it on the close path.
                             this.m_State = SignalState.Open;
                             this.m_ConnectionSuccessCallback = null;
-                            this.m_ConnectionFailCallback = null;
                             try
                             {
                                 var initEnvelope = SignalInitializationEnvelope.Parse(initSignalResponse.data);
+                                this.m_ConnectionFailCallback = null;
                                 this.m_SessionId = initEnvelope.sessionId;
                                 if (connectionSuccessCallback != null)
                                 {
@@ -459,7 +460,8 @@ namespace NorriVo.SignalClient
             if (e.IsText) {
                 try {
                     // Parse throws on malformed or incomplete headers; the catch below only closes
-                    // the socket while still Connecting, and drops the message otherwise.
+                    // the socket while still connecting or waiting for initialization, and drops
+                    // the message otherwise.
                     var responseHeader = SignalResponseHeader.Parse (e.Data);
                     lock (m_LockingObject)
                     {
@@ -504,7 +506,7 @@ namespace NorriVo.SignalClient
                     LogError ("Exception retrieving message: {0}", ex);
                     lock (m_LockingObject)
                     {
-                        if (this.m_State == SignalState.Connecting)
+                        if (this.IsConnecting)
                         {
                             this.m_Socket.CloseAsync (CloseStatusCode.ProtocolError, "Error receiving initialization header.");
                         }
