@@ -60,9 +60,10 @@ namespace NorriVo.SignalClient.Tests {
 
     [Fact]
     public void ConnectWhileOpenKeepsTheCallbacksOfTheOpenConnection() {
-      Assert.True(Connect(StartServer(k_Initialization), null));
+      string url = StartServer(k_Initialization);
+      Assert.True(Connect(url, null));
       Harness.Pump(m_Manager, () => m_Manager.IsOpen);
-      Assert.False(Connect(StartServer(k_Initialization), (code, message) => m_Events.Add($"fail {code}")));
+      Assert.False(Connect(url, (code, message) => m_Events.Add($"fail {code}")));
       m_Manager.Disconnect();
       Harness.Pump(m_Manager, () => m_Manager.IsClosed);
       Assert.Equal(new[] { "closed True 1000" }, m_Events);
