@@ -49,11 +49,15 @@ namespace NorriVo.SignalClient.Tests {
       return m_Manager.Connect(url, new AuthenticationPayload(EAuthenticationMethod.Anonymous, null), null, failCallback);
     }
 
+    private void RecordFail(int code, string message) {
+      m_Events.Add($"fail {code}");
+    }
+
     [Theory]
     [InlineData("{\"I\":0,\"C\":0}{\"SessionId\":\"s1\",\"InitData\":null}", 1007)]
     [InlineData("{\"I\":0}", 1002)]
     public void AnUnusableFirstMessageFailsTheConnect(string firstMessage, int failCode) {
-      Assert.True(Connect(StartServer(firstMessage), (code, message) => m_Events.Add($"fail {code}")));
+      Assert.True(Connect(StartServer(firstMessage), RecordFail));
       Harness.Pump(m_Manager, () => m_Manager.IsClosed);
       Assert.Equal(new[] { $"fail {failCode}", $"closed False {failCode}" }, m_Events);
     }
@@ -63,7 +67,7 @@ namespace NorriVo.SignalClient.Tests {
       string url = StartServer(k_Initialization);
       Assert.True(Connect(url, null));
       Harness.Pump(m_Manager, () => m_Manager.IsOpen);
-      Assert.False(Connect(url, (code, message) => m_Events.Add($"fail {code}")));
+      Assert.False(Connect(url, RecordFail));
       m_Manager.Disconnect();
       Harness.Pump(m_Manager, () => m_Manager.IsClosed);
       Assert.Equal(new[] { "closed True 1000" }, m_Events);
@@ -71,7 +75,7 @@ namespace NorriVo.SignalClient.Tests {
 
     [Fact]
     public void WssRefusesACertificateWhoseThumbprintIsNotListed() {
-      Assert.True(Connect(StartServer(k_Initialization, secure: true), (code, message) => m_Events.Add($"fail {code}")));
+      Assert.True(Connect(StartServer(k_Initialization, secure: true), RecordFail));
       Harness.Pump(m_Manager, () => m_Manager.IsClosed);
       Assert.Equal("fail 1015", m_Events[0]);
     }
