@@ -169,10 +169,10 @@ namespace NorriVo.SignalClient {
               } while(stringCurr != '"' || stringEscaped);
               break;
             default:
-              // We assume this is the start of a number because
-              // we know it's some kind of valid JSON literal, and
-              // this pattern matches properly.
-              if(char.IsDigit(next) || next == '+' || next == '-') {
+              // We assume this is the start of a number or of true,
+              // false or null because we know it's some kind of valid
+              // JSON literal, and this pattern matches properly.
+              if(char.IsLetterOrDigit(next) || next == '+' || next == '-') {
                 // We're looking for any type of floating-point, integer,
                 // exponential, etc patterns.
                 //
@@ -180,7 +180,7 @@ namespace NorriVo.SignalClient {
                 // numbers are actually valid but JSON parsers probably will.
                 ExpectMore();
                 next = m_Input[m_Cursor];
-                while(char.IsDigit(next) || next == '.') {
+                while(char.IsLetterOrDigit(next) || next == '.' || next == '+' || next == '-') {
                   m_Cursor++;
                   ExpectMore();
                   next = m_Input[m_Cursor];

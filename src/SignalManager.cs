@@ -296,8 +296,8 @@ namespace NorriVo.SignalClient
                 }
             }
             // The counter is raised outside the lock for every call, including refused ones,
-            // because DispatchResponseEvents lowers it once for every dispatched response of any
-            // kind.
+            // because DispatchResponseEvents lowers it once for every answered call, client-side
+            // errors included.
             int pendingCount = Interlocked.Increment(ref this.m_PendingResponseCount);
             // Only the transition from 0 to 1 raises the begin event, pairing with the end event
             // raised when the count returns to 0.
@@ -346,11 +346,15 @@ namespace NorriVo.SignalClient
                 // just open
                 if (this.m_State == SignalState.WaitingForInitialization)
                 {
-                    if (this.m_ResponseListBackBuffer.Count > 0)
+                    // Client-side 300 responses to signals sent while connecting can stand before the
+                    // initialization response, so the first framework response (code under 200) is
+                    // taken for it.
+                    var initIndex = this.m_ResponseListBackBuffer.FindIndex(response => response.responseCode < 200);
+                    if (initIndex >= 0)
                     {
                         // check for first signal response and fire open or fail events
-                        SignalResponse initSignalResponse = this.m_ResponseListBackBuffer[0];
-                        this.m_ResponseListBackBuffer.RemoveAt(0);
+                        SignalResponse initSignalResponse = this.m_ResponseListBackBuffer[initIndex];
+                        this.m_ResponseListBackBuffer.RemoveAt(initIndex);
                         if (initSignalResponse.responseCode == 0)
                         {
                             var connectionSuccessCallback = this.m_ConnectionSuccessCallback;
@@ -487,7 +491,14 @@ namespace NorriVo.SignalClient
                                 // Responses are matched to requests only by arrival order: the
                                 // head of the pending queue is the request this sequence ID
                                 // answers, which holds because requests are sent one at a time and
-                                // enqueued here in send order.
+                                // enqueued here in send order. The response can arrive before
+                                // ProcessRequestComplete has moved the request in flight there, in
+                                // which case it answers that request.
+                                if (this.m_PendingResponseQueue.Count == 0 && this.m_CurrentRequest != null)
+                                {
+                                    this.m_PendingResponseQueue.Enqueue(this.m_CurrentRequest);
+                                    this.m_CurrentRequest = null;
+                                }
                                 var sentSignalRequest = this.m_PendingResponseQueue.Dequeue();
                                 // Round-trip time is measured from the moment SendAsync was called
                                 // to the moment this message arrived on the socket thread, not to
@@ -604,11 +615,13 @@ namespace NorriVo.SignalClient
                 this.m_ResponseListBackBuffer = responseFlippedBuffer;
             }
 
+            var answeredCount = 0;
             foreach (var signalResponse in this.m_ResponseListFrontBuffer) {
                 // Codes under 200 are framework responses; in practice only code 0 lands here,
                 // when an initialization response arrives after the state has moved on, and it is
-                // logged instead of invoked.
+                // logged instead of invoked and not counted, as SendSignal never counted it.
                 if (signalResponse.responseCode >= 200) {
+                    answeredCount++;
                     try {
                         signalResponse.InvokeCallback ();
                     } catch (Exception ex) {
@@ -618,12 +631,12 @@ namespace NorriVo.SignalClient
                     this.LogError ("Unknown or unexpected signal response code {0}.", signalResponse.responseCode);
                 }
             }
-            if (this.m_ResponseListFrontBuffer.Count > 0)
+            if (answeredCount > 0)
             {
-                // Every dispatched entry, including those logged as unexpected, counts against the
-                // pending total, so the end event fires only once all outstanding calls have been
+                // Every answered call, including client-side errors, counts against the pending
+                // total, so the end event fires only once all outstanding calls have been
                 // answered.
-                var newPendingCount = Interlocked.Add(ref this.m_PendingResponseCount, -this.m_ResponseListFrontBuffer.Count);
+                var newPendingCount = Interlocked.Add(ref this.m_PendingResponseCount, -answeredCount);
                 if (newPendingCount == 0)
                 {
                     if (this.responsePendingEndEvent != null)
@@ -889,9 +902,9 @@ namespace NorriVo.SignalClient
                 {
                     if (success)
                     {
-                        // The request only moves to the pending queue after the send succeeds; on
-                        // failure it stays current and is resent if the session is recovered, or
-                        // failed with 301.
+                        // The request moves to the pending queue after the send succeeds, unless its
+                        // response came first; on failure it stays current and is resent if the
+                        // session is recovered, or failed with 301.
                         this.m_PendingResponseQueue.Enqueue(this.m_CurrentRequest);
                         this.m_CurrentRequest = null;
                         this.ProcessRequestQueue();
@@ -900,6 +913,11 @@ namespace NorriVo.SignalClient
                     {
                         LogError("Error sending request {0}/{1}", this.m_CurrentRequest.scope, this.m_CurrentRequest.signal);
                     }
+                }
+                else
+                {
+                    // Its response came first and SocketMessage took the request; send the next.
+                    this.ProcessRequestQueue();
                 }
             }
         }
@@ -949,7 +967,7 @@ namespace NorriVo.SignalClient
             var needsClose = false;
             lock(this.m_LockingObject)
             {
-                if (this.m_State == SignalState.Open)
+                if (this.m_State == SignalState.Open || this.m_State == SignalState.WaitingForInitialization)
                 {
                     this.m_State = SignalState.Closing;
                     needsClose = true;

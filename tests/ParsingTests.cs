@@ -46,13 +46,15 @@ namespace NorriVo.SignalClient.Tests {
     [Fact]
     public void InitializationEnvelopeKeepsRawJsonAndNeedsBothIds() {
       var envelope = SignalInitializationEnvelope.Parse(
-          "{\"UserId\":\"u1\",\"SessionId\":\"s1\",\"InitData\":{\"name\":\"Bo\",\"level\":3,\"bag\":{\"a\":[1,2]},\"list\":[\"x\"]}}");
+          "{\"UserId\":\"u1\",\"SessionId\":\"s1\",\"InitData\":{\"name\":\"Bo\",\"level\":3,\"bag\":{\"a\":[1,2]},\"list\":[\"x\"],\"ok\":true,\"big\":1.5e+3}}");
       Assert.Equal("u1", envelope.userId);
       Assert.Equal("s1", envelope.sessionId);
       Assert.Equal("\"Bo\"", envelope.initData["name"]);
       Assert.Equal("3", envelope.initData["level"]);
       Assert.Equal("{\"a\":[1,2]}", envelope.initData["bag"]);
       Assert.Equal("[\"x\"]", envelope.initData["list"]);
+      Assert.Equal("true", envelope.initData["ok"]);
+      Assert.Equal("1.5e+3", envelope.initData["big"]);
 
       Assert.Null(SignalInitializationEnvelope.Parse("{\"UserId\":\"u1\",\"SessionId\":\"s1\",\"InitData\":null}").initData);
       Assert.Throws<Exception>(() => SignalInitializationEnvelope.Parse("{\"SessionId\":\"s1\",\"InitData\":null}"));

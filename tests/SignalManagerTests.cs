@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace NorriVo.SignalClient.Tests {
@@ -53,10 +54,18 @@ namespace NorriVo.SignalClient.Tests {
     }
 
     [Fact]
-    public void SendSignalWhileClosedAnswers300() {
+    public void SendSignalWhileClosedOrConnectingAnswers300() {
       m_Manager.SendSignal("game", "first", "1", Record);
       Harness.Pump(m_Manager, () => m_Events.Count > 0);
       Assert.StartsWith("300 ", m_Events[0]);
+
+      // Its 300 stands before the initialization response, which has arrived by the first Update.
+      Assert.True(m_Manager.Connect(m_Server.url, new AuthenticationPayload(EAuthenticationMethod.Anonymous, null)));
+      m_Manager.SendSignal("game", "second", "2", Record);
+      Thread.Sleep(1000);
+      Harness.Pump(m_Manager, () => m_Manager.IsOpen && !m_Manager.IsResponsePending);
+      Assert.Equal(2, m_Events.Count);
+      Assert.StartsWith("300 ", m_Events[1]);
     }
 
     [Fact]
