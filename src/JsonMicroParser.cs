@@ -122,8 +122,8 @@ namespace NorriVo.SignalClient {
       SkipWhiteSpace();
       int startPosition = m_Cursor;
 
-      lock(m_ScopeStack) {
-        m_ScopeStack.Clear();
+      lock(s_ScopeStack) {
+        s_ScopeStack.Clear();
         do {
           SkipWhiteSpace();
           ExpectMore();
@@ -135,19 +135,19 @@ namespace NorriVo.SignalClient {
           // as they're terminated.
           switch(next) {
             case '{':
-              m_ScopeStack.Push(EScopeType.JObject);
+              s_ScopeStack.Push(EScopeType.JObject);
               break;
             case '}':
-              if(m_ScopeStack.Pop() != EScopeType.JObject) {
+              if(s_ScopeStack.Pop() != EScopeType.JObject) {
                 throw new JsonMicroParserException(
                     m_Cursor - 1, "unexpected end of object '}' character");
               }
               break;
             case '[':
-              m_ScopeStack.Push(EScopeType.JArray);
+              s_ScopeStack.Push(EScopeType.JArray);
               break;
             case ']':
-              if(m_ScopeStack.Pop() != EScopeType.JArray) {
+              if(s_ScopeStack.Pop() != EScopeType.JArray) {
                 throw new JsonMicroParserException(
                     m_Cursor - 1, "unexpected end of array ']' character");
               }
@@ -188,7 +188,7 @@ namespace NorriVo.SignalClient {
               }
               break;
           }
-        } while(m_ScopeStack.Count > 0);
+        } while(s_ScopeStack.Count > 0);
 
         return m_Input.Substring(startPosition, m_Cursor - startPosition);
       }
@@ -285,6 +285,6 @@ namespace NorriVo.SignalClient {
     private bool m_IsObjectStart = false;
 
     private static StringBuilder s_ParseBuffer = new StringBuilder();
-    private static Stack<EScopeType> m_ScopeStack = new Stack<EScopeType>();
+    private static Stack<EScopeType> s_ScopeStack = new Stack<EScopeType>();
   }
 }
