@@ -241,9 +241,9 @@ namespace NorriVo.SignalClient
                             // Setting the count to the maximum stops QueryStartRecovery from
                             // starting another attempt if a late close event arrives.
                             this.m_RecoveryAttempCount = k_MaxRecoveryAttemptCount;
-                            // 1000 is the normal websocket close status, so DispatchCloseEvents
-                            // reports this as an ordinary client disconnect.
-                            this.LogClose(1000, k_DisconnectRequestedMessage);
+                            // The normal websocket close status makes DispatchCloseEvents report
+                            // this as an ordinary client disconnect.
+                            this.LogClose((ushort)CloseStatusCode.Normal, k_DisconnectRequestedMessage);
                             this.GenerateSRFailCallbacks();
                         } else
                         {
