@@ -9,7 +9,7 @@ using Xunit;
 
 namespace NorriVo.SignalClient.Tests {
   public class ParsingTests {
-    private static byte[] FileSecret(string name) {
+    private static byte[] PayloadSecret(string name) {
       return (byte[])typeof(AuthenticationPayload).GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
     }
 
@@ -21,7 +21,7 @@ namespace NorriVo.SignalClient.Tests {
           byte[] cipherText = Convert.FromBase64String(new AuthenticationPayload(EAuthenticationMethod.GameCenter, "player-7").Pack());
           byte[] plainText;
           using(Aes aes = Aes.Create()) {
-            plainText = aes.CreateDecryptor(FileSecret("k_AuthKey"), FileSecret("k_AuthIv")).TransformFinalBlock(cipherText, 0, cipherText.Length);
+            plainText = aes.CreateDecryptor(PayloadSecret("k_AuthKey"), PayloadSecret("k_AuthIv")).TransformFinalBlock(cipherText, 0, cipherText.Length);
           }
           byte[] json = plainText.Skip(32).ToArray();
           Assert.Equal(SHA256.Create().ComputeHash(json), plainText.Take(32).ToArray());
